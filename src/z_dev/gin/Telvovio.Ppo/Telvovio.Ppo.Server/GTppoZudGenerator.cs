@@ -70,7 +70,7 @@ namespace Telvovio.Ppo.Server
         // Datum/cas posledniho protokolu
         GDateTime dateTimeOd, dateTimeDo;
         GetDates4Protokol2(out dateTimeOd, out dateTimeDo, tpTyp);
-        dateOd = (GDate)dateTimeDo;
+        dateOd = (GDate)dateTimeOd;
 
         GDate dateDo = (GDate)dateTimeDo;
         string traProLimString = Configuration.GetDatabaseParameter("ppo_traprolim", "");
@@ -138,8 +138,8 @@ namespace Telvovio.Ppo.Server
               {
                 Log.Info("Limit of records in TP set to {0}", traProLimString);
 
-                GDateTime dateTimeLimitDo = (GDateTime)new GDate(GDateTime.Null.BaseValue.AddDays(1.0));
-                GenerujProtokol2(GDateTime.Null, dateTimeLimitDo, tpTyp, (string)thumbPrint, certinfo, spisPlan, spisZnak, out ppoItem);
+                GDateTime dateTimeLimitDo = (GDateTime)new GDate(dateTimeOd.BaseValue.AddDays(1.0));
+                GenerujProtokol2(dateTimeOd, dateTimeLimitDo, tpTyp, (string)thumbPrint, certinfo, spisPlan, spisZnak, out ppoItem);
               }
               else
                 GenerujProtokol(dateOd, dateOd, tpTyp, (string)thumbPrint, certinfo, spisPlan, spisZnak, out ppoItem);
@@ -195,7 +195,7 @@ namespace Telvovio.Ppo.Server
           dateOd = new GDate(dateOd.BaseValue.AddDays(1.0));
 
           if (traProLimString.Trim() != "")
-            dateTimeOd = (GDateTime)new GDate(GDateTime.Null.BaseValue.AddDays(1.0));
+            dateTimeOd = (GDateTime)new GDate(dateTimeOd.BaseValue.AddDays(1.0));
 
         } while (dateOd <= dateDo);
       }

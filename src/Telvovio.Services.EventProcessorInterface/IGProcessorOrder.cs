@@ -1,0 +1,9 @@
+namespace Telvovio.Services.EventProcessorInterface
+{
+	/// <summary>
+	/// Poradi zpracovani akce v procesoru udalosti
+	/// </summary>
+	public interface IGProcessorOrder
+	{
+	}
+}
