@@ -9,7 +9,7 @@ using iTextSharp.text.pdf;
 namespace Telvovio.DocConv.Common
 {
 	/// <summary>
-	/// Format tisku textu: velikosti v setinach mm, okraje v mm
+	/// Format tisku textu: velikosti v setinach mm, okraje v setinach palce
 	/// </summary>
 	public class GGDIPrintFormat
 	{
@@ -43,10 +43,10 @@ namespace Telvovio.DocConv.Common
 		/// </summary>
 		public static void WriteTextToPdf(string txt, string pdf, GGDIPrintFormat format)
 		{
-			// 1 pt = 2540/72 setin mm
+			// 1 pt = 2540/72 setin mm = 100/72 setin palce
 			Func<int, float> body = setinyMm => setinyMm * 72f / 2540f;
 			Document doc = new Document(new iTextSharp.text.Rectangle(body(format.PageSize.X), body(format.PageSize.Y)),
-				body(format.Margins.Left * 100), body(format.Margins.Right * 100), body(format.Margins.Top * 100), body(format.Margins.Bottom * 100));
+				format.Margins.Left * 0.72f, format.Margins.Right * 0.72f, format.Margins.Top * 0.72f, format.Margins.Bottom * 0.72f);
 			bool tucne = (format.FontStyle & (int)System.Drawing.FontStyle.Bold) != 0;
 			iTextSharp.text.Font pismo = new iTextSharp.text.Font(BaseFont.CreateFont(tucne ? BaseFont.COURIER_BOLD : BaseFont.COURIER, BaseFont.CP1250, false), format.FontSize);
 

@@ -57,9 +57,12 @@ namespace Telvovio.General
 			return new GString(value);
 		}
 
+		/// <summary>
+		/// Hodnota Null je prazdny retezec
+		/// </summary>
 		public static implicit operator string(GString value)
 		{
-			return (object)value == null ? null : value.m_Value;
+			return (object)value == null ? null : value.BaseValue;
 		}
 
 		public static GString operator +(GString value1, string value2)

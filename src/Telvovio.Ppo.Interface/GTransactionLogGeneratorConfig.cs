@@ -29,8 +29,8 @@ namespace Telvovio.Ppo.Interface
 			GenerateTpPrehledTp = true;
 		}
 
-		public GString IXP;
-		public GString IXB;
+		public GString IXP = GString.Null;
+		public GString IXB = GString.Null;
 		public GDate DateOd;
 		public GDate DateDo;
 		public string Nazev;
@@ -63,7 +63,7 @@ namespace Telvovio.Ppo.Interface
 		public string KompletniTPFile;
 
 		// transakcni log objektu
-		public GString IdObjektu;
+		public GString IdObjektu = GString.Null;
 		public int TypObjektuId;
 		public byte[] Protocol;
 	}
