@@ -147,9 +147,12 @@ namespace Telvovio.General.ApplicationServer
 				m_Connection.Close();
 		}
 
+		/// <summary>
+		/// Zavre pripojeni; neukoncena transakce se tim odvola
+		/// </summary>
 		private void Odpoj()
 		{
-			Rollback();
+			m_Transakce = null;
 			m_Connection.Close();
 		}
 	}
