@@ -159,13 +159,9 @@ INSERT INTO vas.gindevn VALUES (1, 1, 'Věc', 'Žádost <a> & b č'), (1, 2, 'Č
 			string adresar = GTempFiles.CreateTempDirectory();
 			Program("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout " + adresar + "k.pem -out " + adresar + "c.pem -days 30 -subj /CN=TP-test/O=Telvovio");
 			Program("openssl", "pkcs12 -export -in " + adresar + "c.pem -inkey " + adresar + "k.pem -out " + adresar + "c.pfx -passout pass:test -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
-			X509Certificate2 cert = new X509Certificate2(adresar + "c.pem");
-			X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-			store.Open(OpenFlags.ReadWrite);
-			store.Add(cert);
-			store.Close();
+			Program("certmgr", "-add -c -p test My " + adresar + "c.pfx");
 			Program("certmgr", "-importKey -c -p test My " + adresar + "c.pfx");
-			return m_Otisk = cert.Thumbprint;
+			return m_Otisk = new X509Certificate2(adresar + "c.pem").Thumbprint;
 		}
 	}
 }
