@@ -25,9 +25,6 @@ namespace Telvovio.Security.Service
 	{
 		public string Thumbprint;
 		public string Subject;
-		public string Issuer;
-		public DateTime NotBefore;
-		public DateTime NotAfter;
 	}
 
 	/// <summary>
@@ -38,7 +35,7 @@ namespace Telvovio.Security.Service
 		public GCertificate(X509Certificate2 x509)
 		{
 			X509 = x509;
-			Certificate = new GCertificateInfoDTO { Thumbprint = x509.Thumbprint, Subject = x509.Subject, Issuer = x509.Issuer, NotBefore = x509.NotBefore, NotAfter = x509.NotAfter };
+			Certificate = new GCertificateInfoDTO { Thumbprint = x509.Thumbprint, Subject = x509.Subject };
 		}
 
 		public X509Certificate2 X509 { get; private set; }
