@@ -80,9 +80,9 @@ namespace Telvovio.Ssl.Server
 		/// </summary>
 		public void InitProcedure()
 		{
+			int rok = GetServerDateTime().BaseValue.Year;
 			Database.SQL.Execute(@"INSERT INTO vas.wflsdcj (rok, ixs_fun, posl_cislo) SELECT ?, ?, 0
-	WHERE NOT EXISTS (SELECT 1 FROM vas.wflsdcj WHERE rok = ? AND ixs_fun = ?)",
-				GetServerDateTime().BaseValue.Year, SessionInfo.IxsFun, GetServerDateTime().BaseValue.Year, SessionInfo.IxsFun);
+	WHERE NOT EXISTS (SELECT 1 FROM vas.wflsdcj WHERE rok = ? AND ixs_fun = ?)", rok, SessionInfo.IxsFun, rok, SessionInfo.IxsFun);
 		}
 	}
 
