@@ -1811,7 +1811,7 @@ ORDER BY
 					return;
 				//aby se generovaly unikatni nazvy TP
 				string dateNow = DateTime.Now.ToString("yyyyMMdd HHmmss");
-				config.FileName = Path.GetFileNameWithoutExtension(config.FileName) + " " + dateNow + "." + Path.GetExtension(config.FileName);
+				config.FileName = Path.GetFileNameWithoutExtension(config.FileName) + " " + dateNow + Path.GetExtension(config.FileName);
 				config.Nazev = config.Nazev + " " + dateNow;
 
 				//IXP

@@ -46,6 +46,7 @@ INSERT INTO vas.wflspid (ixp, nazev, ixs_typ, ixs_fun, priz_spis, dat_mpd0) VALU
 
 			string ixp = (string)GTestDb.Hodnota("SELECT ixp FROM vas.ppotprt WHERE typ = 0 AND dat_od = current_date - 1");
 			Assert.Equal("SPIS1", GTestDb.Hodnota("SELECT ixp_spis FROM vas.wflspid WHERE ixp = '" + ixp + "'"));
+			Assert.Matches(@"^Transakcni protokol \d{8}-\d{8} \d{8} \d{6}\.pdf$", (string)GTestDb.Hodnota("SELECT soubor FROM vas.ppotprt WHERE ixp = '" + ixp + "'"));
 			string obraz = Path.GetTempFileName();
 			File.WriteAllBytes(obraz, (byte[])GTestDb.Hodnota("SELECT data FROM vas.wflsele WHERE typ_elp = 0 AND ixp = '" + ixp + "'"));
 			Assert.Contains(ixp + " - Kompletní Transakční Protokol", GTestDb.Text(obraz));
