@@ -261,7 +261,7 @@ namespace Telvovio.Ppo.Server
 							line = string.Format(lineFormat, row.dat_mpd0.BaseValue.ToString("dd.MM.yyyy HH:mm:ss"), row.ixp.BaseValueTrimmed, row.nazev.BaseValueTrimmed, row.akt_znacka.BaseValueTrimmed, row.esu_txt.BaseValueTrimmed, row.zpusob_dor_txt.BaseValueTrimmed, row.typ_elp.BaseValueTrimmed, row.por_cis.IsNull ? "" : row.por_cis.ToString(), row.dat_zmena.BaseValue.ToString("dd.MM.yyyy HH:mm:ss"), row.ixb.BaseValueTrimmed, row.soubor, hash, hashAlg);
 							
 							TimeSpan span = row.dat_zmena.BaseValue.Subtract(row.dat_mpd0);
-							if (((span.Hours * 3600) + (span.Minutes * 60) + span.Seconds) < 5 * 60)
+							if (span.TotalSeconds < 5 * 60)
 							{
 								sw.WriteLine(line);
 							}
@@ -290,7 +290,7 @@ namespace Telvovio.Ppo.Server
 						}
 
 						TimeSpan span = item.dat_zmena.BaseValue.Subtract(item.dat_mpd0);
-						if (((span.Hours * 3600) + (span.Minutes * 60) + span.Seconds) < 5 * 60)
+						if (span.TotalSeconds < 5 * 60)
 						{
 							IxbLine(sw, item);
 						}
@@ -1679,7 +1679,7 @@ ORDER BY
 							root.Add(udalostiElement);
 							lastEvnPorCislo = subRow.evn_por_cislo;
 
-							parametryUdalostiElement = new XElement("ParametryUdalosti");
+							parametryUdalostiElement = new XElement(trp + "ParametryUdalosti");
 							udalostiElement.Add(parametryUdalostiElement);
 						}
 

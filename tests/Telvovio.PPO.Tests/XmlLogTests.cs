@@ -95,7 +95,10 @@ namespace Telvovio.Ppo.Tests
 			GTestDb.Kontext();
 			GTransactionLogGeneratorConfig config = new GTransactionLogGeneratorConfig(GTestDb.Vcera, GTestDb.Vcera);
 
-			Assert.Equal(new[] { 1, 3 }, Poradi(XDocument.Parse(File.ReadAllText(new GTPGenerator().GenerateXmlNsesss3WriteTextLinq(config)))));
+			XDocument linq = XDocument.Parse(File.ReadAllText(new GTPGenerator().GenerateXmlNsesss3WriteTextLinq(config)));
+			Assert.Equal(new[] { 1, 3 }, Poradi(linq));
+			// parametry kazde udalosti v jmennem prostoru protokolu
+			Assert.Equal(2, linq.Descendants(m_Trp + "Udalost").Count(u => u.Elements(m_Trp + "ParametryUdalosti").Elements(m_Trp + "ParametrUdalosti").Any()));
 			Assert.Equal(new[] { 1, 3 }, Poradi(XDocument.Parse(File.ReadAllText(new GTPGenerator().GenerateXmlNsesss3XmlWriterLinq(config)))));
 		}
 	}

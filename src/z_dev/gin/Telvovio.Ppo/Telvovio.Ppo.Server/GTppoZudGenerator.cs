@@ -104,14 +104,14 @@ namespace Telvovio.Ppo.Server
             {
               spisPlan = new GString(spisoveInfoArray[0]);
 
-              Log.Info("Spisovy plan: {0}");
+              Log.Info("Spisovy plan: {0}", spisPlan);
             }
 
             if (spisoveInfoArray.Length > 1)
             {
               spisZnak = new GString(spisoveInfoArray[1]);
 
-              Log.Info("Spisovy znak: {0}");
+              Log.Info("Spisovy znak: {0}", spisZnak);
             }
           }
         }
@@ -139,7 +139,7 @@ namespace Telvovio.Ppo.Server
                 Log.Info("Limit of records in TP set to {0}", traProLimString);
 
                 GDateTime dateTimeLimitDo = (GDateTime)new GDate(dateTimeOd.BaseValue.AddDays(1.0));
-                GenerujProtokol2(dateTimeOd, dateTimeLimitDo, tpTyp, (string)thumbPrint, certinfo, spisPlan, spisZnak, out ppoItem);
+                GenerujProtokol2(dateTimeOd, dateTimeLimitDo, tpTyp, (string)thumbPrint, certinfo, spisPlan, spisZnak, protokoly, out ppoItem);
               }
               else
                 GenerujProtokol(dateOd, dateOd, tpTyp, (string)thumbPrint, certinfo, spisPlan, spisZnak, out ppoItem);
@@ -198,6 +198,10 @@ namespace Telvovio.Ppo.Server
             dateTimeOd = (GDateTime)new GDate(dateTimeOd.BaseValue.AddDays(1.0));
 
         } while (dateOd <= dateDo);
+      }
+      catch (GNonFatalException)
+      {
+        throw;
       }
       catch (Exception e)
       {
@@ -340,7 +344,7 @@ namespace Telvovio.Ppo.Server
       }
     }
 
-    private void GenerujProtokol2(GDateTime odDate, GDateTime doDate, GPpoTpTypeEnum protokolToGen, string thumbPrint, GCertificateInfoDTO certInfo, GString spisPl, GString spisZnak, out GPpoItem l_ItemToDo)
+    private void GenerujProtokol2(GDateTime odDate, GDateTime doDate, GPpoTpTypeEnum protokolToGen, string thumbPrint, GCertificateInfoDTO certInfo, GString spisPl, GString spisZnak, List<GPpoItem> protokoly, out GPpoItem l_ItemToDo)
     {
       GDate l_Date = (GDate)odDate;
       GDate l_DateDo = (GDate)doDate;
@@ -353,7 +357,7 @@ namespace Telvovio.Ppo.Server
         if (maxRecords == 0)
           maxRecords = 250000;
 
-        bool dateChanged = false;
+        bool dateChanged = true;
 
 
         bool isHourIncrased = false;
@@ -376,6 +380,20 @@ namespace Telvovio.Ppo.Server
 
         while (!isHourIncrased)
         {
+          // predchozi cast dne je hotova: do seznamu protokolu, jeji docasny adresar pryc
+          if (l_ItemToDo != null)
+          {
+            protokoly.Add(l_ItemToDo);
+
+            try
+            {
+              Directory.Delete(Path.GetDirectoryName(l_ItemToDo.FullName), recursive: true);
+            }
+            catch
+            {
+            }
+          }
+
           l_ItemToDo = new GPpoItem(l_Date, l_DateDo, protokolToGen, (string)spisPl, (string)spisZnak)
           {
             DateOdDt = l_DateOdDT,
