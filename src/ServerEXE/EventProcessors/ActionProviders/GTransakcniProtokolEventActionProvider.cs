@@ -1,10 +1,18 @@
+using Telvovio.General;
+using Telvovio.Services.EventProcessorInterface;
+using Telvovio.Wfl.Interface;
+using Telvovio.Zud.BaseProviders;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
 namespace Telvovio.Ppo.Server
 {
-    public class GTransakcniProtokolEventActionProvider : Telvovio.Zud.BaseProviders.GEventActionProvider, Telvovio.General.IGObject
+    public class GTransakcniProtokolEventActionProvider : GEventActionProvider, IGObject
     {
         private GTppoZudGenerator m_TPPO = new GTppoZudGenerator();
 
-        public GTransakcniProtokolEventActionProvider(int eventId, string eventTypeId, System.DateTime eventArised, System.Collections.Hashtable eventParameters, string actionTypeId, System.Collections.Hashtable actionParameters, Telvovio.Services.EventProcessorInterface.IGProcessorOrder processorOrder) : base(eventId, eventTypeId, eventArised, eventParameters, actionTypeId, actionParameters, processorOrder, null)
+        public GTransakcniProtokolEventActionProvider(int eventId, string eventTypeId, DateTime eventArised, Hashtable eventParameters, string actionTypeId, Hashtable actionParameters, IGProcessorOrder processorOrder) : base(eventId, eventTypeId, eventArised, eventParameters, actionTypeId, actionParameters, processorOrder, null)
         {
         }
 
@@ -12,16 +20,16 @@ namespace Telvovio.Ppo.Server
         {
             try
             {
-                System.Collections.Generic.List<Telvovio.Wfl.Interface.GPpoItem> polePouze_01_06_012;
-                this.m_TPPO.GenerujTppo(Telvovio.Wfl.Interface.GPpoTpTypeEnum.Ppo012, out polePouze_01_06_012);
+                List<GPpoItem> polePouze_01_06_012;
+                m_TPPO.GenerujTppo(GPpoTpTypeEnum.Ppo012, out polePouze_01_06_012);
             }
-            catch (Telvovio.General.GException gexception)
+            catch (GException ex)
             {
-                throw new System.Exception("GException in method: GenerujTppo, class: GTppoZudGenerator", gexception);
+                throw new Exception("GException in method: GenerujTppo, class: GTppoZudGenerator", ex);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-                throw new Telvovio.General.GException(29300001, 29350012, ex, System.Array.Empty<object>());
+                throw new GException(29300001, 29350012, ex);
             }
         }
     }
