@@ -479,9 +479,9 @@ namespace Telvovio.Ppo.Server
 							hash = string.Empty;
 							hashAlg = string.Empty;
 
-							if (row.typ_elp == (GInt16)0)
+							if (row.typ_elp == 0)
 								row.typ_elp_txt = "Originál";
-							else if (row.typ_elp == (GInt16)20)
+							else if (row.typ_elp == 20)
 								row.typ_elp_txt = "Příloha";
 
 							if (row.hash2.IsNullOrEmpty)
@@ -511,9 +511,9 @@ namespace Telvovio.Ppo.Server
 					GString ixpUnique = GString.Null;
 					foreach (var item in dataSet)
 					{
-						if (item.typ_elp == (GInt16)0)
+						if (item.typ_elp == 0)
 							item.typ_elp_txt = "Originál";
-						else if (item.typ_elp == (GInt16)20)
+						else if (item.typ_elp == 20)
 							item.typ_elp_txt = "Příloha";
 
 						ixpUnique = item.ixp + "" + item.dat_odes.ToString("dd.MM.yyyy HH:mm:ss");
@@ -1183,7 +1183,7 @@ namespace Telvovio.Ppo.Server
 					ReinitServerContext();
 
 				gspg_ssl_mkpidevn proc = new gspg_ssl_mkpidevn();
-				proc.SetInParams(SessionInfo.LogPorCislo, (GInt16)0, ixp);
+				proc.SetInParams(SessionInfo.LogPorCislo, 0, ixp);
 				proc.Execute();
 
 				if (newTransaction)
@@ -1267,7 +1267,7 @@ ORDER BY
 			Nsesss3ProtocolDS.Nsesss3ProtocolDataTable dataSet = new Nsesss3ProtocolDS.Nsesss3ProtocolDataTable();
 			try
 			{
-				GDateTime newDateDo = (GDateTime)config.DateDo.AddDays(1);
+				GDateTime newDateDo = config.DateDo.AddDays(1);
 				string sqlCmd = @"SELECT
 	devn.var_name_txt,
 	devn.var_value_txt,
@@ -1397,11 +1397,11 @@ ORDER BY
 				if (dataSet.Rows.Count > 0)
 				{
 					//cas v kontextu session
-					config.DateOd = (GDate)dataSet.Rows[0].dat_evn;
-					config.DateDo = (GDate)dataSet.Rows[dataSet.Rows.Count - 1].dat_evn;
+					config.DateOd = dataSet.Rows[0].dat_evn;
+					config.DateDo = dataSet.Rows[dataSet.Rows.Count - 1].dat_evn;
 				}
 
-				using (StreamWriter sw = new StreamWriter(@generatedProtokol))
+				using (StreamWriter sw = new StreamWriter(generatedProtokol))
 				{
 					sw.WriteLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
 					sw.WriteLine("<trp:TransakcniLogObjektu " +
@@ -1505,7 +1505,7 @@ ORDER BY
 				GIntsextDataSet.SeznamRow row = isdsService.Trans_ThisGinisRow();
 				string zdrojId = (row != null && row.id_nss != null && !row.id_nss.IsNullOrEmpty) ? row.id_nss : SessionInfo.LicAdr;
 
-				using (StreamWriter sw = new StreamWriter(@generatedProtokol))
+				using (StreamWriter sw = new StreamWriter(generatedProtokol))
 				{
 					// Od 5.26 už je výstupní kódování UTF-8
 					sw.WriteLine("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
@@ -1612,7 +1612,7 @@ ORDER BY
 
 				Nsesss3ProtocolDS.Nsesss3ProtocolDataTable dataSet = GetTransProtNsesss3Data(config, true);
 
-				using (StreamWriter sw = new StreamWriter(@generatedProtokol))
+				using (StreamWriter sw = new StreamWriter(generatedProtokol))
 				{
 					XNamespace trp = @"http://nsess.public.cz/erms_trans/v_01_01";
 					XNamespace ess = @"http://mvcr.cz/ess/v_1.0.0.0";
@@ -1841,7 +1841,7 @@ ORDER BY
 					{
 						m_Log.Log("Spis dohledán " + ixpSpisu);
 						new GDetWflspid().VlozitDokumentDoSpisuWfl(ixpSpisu, config.IXP, GDateTime.Null, true);
-						m_Log.Log(("Dokument " + config.IXP) + " vložen do spisu " + ixpSpisu);
+						m_Log.Log("Dokument " + config.IXP + " vložen do spisu " + ixpSpisu);
 					}
 				}
 
@@ -1934,7 +1934,7 @@ ORDER BY
 					{
 						m_Log.Log("Spis dohledán " + ixpSpisu);
 						new GDetWflspid().VlozitDokumentDoSpisuWfl(ixpSpisu, config.IXP, GDateTime.Null, true);
-						m_Log.Log(("Dokument " + config.IXP) + " vložen do spisu " + ixpSpisu);
+						m_Log.Log("Dokument " + config.IXP + " vložen do spisu " + ixpSpisu);
 					}
 				}
 
@@ -2098,7 +2098,7 @@ ORDER BY
 
 				GInt16 typUtv = new GDetWflspid().GetStUtajIdDleIxsTypu(typDok);
 
-				GDateTime datum = new GDetSslspid().PodaniVlastniPisemnosti(config.IXP, GString.Null, (GString)config.Nazev, typDok, typUtv,
+				GDateTime datum = new GDetSslspid().PodaniVlastniPisemnosti(config.IXP, GString.Null, config.Nazev, typDok, typUtv,
 					cssRegion, cssPodatelna, config.Nazev, config.FileName, GString.Null, GInt32.Null, GInt32.Null, GInt32.Null, GString.Null, GString.Null, GString.Null, new GDateTime(DateTime.Now), false);
 
 				if (CJ_pool)

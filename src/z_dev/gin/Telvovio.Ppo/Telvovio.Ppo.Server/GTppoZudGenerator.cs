@@ -138,19 +138,19 @@ namespace Telvovio.Ppo.Server
               {
                 Log.Info("Limit of records in TP set to {0}", traProLimString);
 
-                GDateTime dateTimeLimitDo = (GDateTime)new GDate(dateTimeOd.BaseValue.AddDays(1.0));
-                GenerujProtokol2(dateTimeOd, dateTimeLimitDo, tpTyp, (string)thumbPrint, certinfo, spisPlan, spisZnak, protokoly, out ppoItem);
+                GDateTime dateTimeLimitDo = new GDate(dateTimeOd.BaseValue.AddDays(1.0));
+                GenerujProtokol2(dateTimeOd, dateTimeLimitDo, tpTyp, thumbPrint, certinfo, spisPlan, spisZnak, protokoly, out ppoItem);
               }
               else
-                GenerujProtokol(dateOd, dateOd, tpTyp, (string)thumbPrint, certinfo, spisPlan, spisZnak, out ppoItem);
+                GenerujProtokol(dateOd, dateOd, tpTyp, thumbPrint, certinfo, spisPlan, spisZnak, out ppoItem);
 
               break;
             case 2:
               Log.Info("TP will be generated to PDF with formatted text according to NSESSS 2018");
 
-              new GTransactionLogFileGenerator().NaplnitDataLogu((GDateTime)dateOd, (GDateTime)dateDo, true);
+              new GTransactionLogFileGenerator().NaplnitDataLogu(dateOd, dateDo, true);
 
-              GenerujProtokol(dateOd, dateOd, tpTyp, (string)thumbPrint, certinfo, spisPlan, spisZnak, out ppoItem);
+              GenerujProtokol(dateOd, dateOd, tpTyp, thumbPrint, certinfo, spisPlan, spisZnak, out ppoItem);
               break;
             case 1:
               GTransactionLogGeneratorConfig settingsCj = new GTransactionLogGeneratorConfig(dateOd, dateOd);
@@ -195,7 +195,7 @@ namespace Telvovio.Ppo.Server
           dateOd = new GDate(dateOd.BaseValue.AddDays(1.0));
 
           if (traProLimString.Trim() != "")
-            dateTimeOd = (GDateTime)new GDate(dateTimeOd.BaseValue.AddDays(1.0));
+            dateTimeOd = new GDate(dateTimeOd.BaseValue.AddDays(1.0));
 
         } while (dateOd <= dateDo);
       }
@@ -220,7 +220,7 @@ namespace Telvovio.Ppo.Server
 
       try
       {
-        l_ItemToDo = new GPpoItem(l_Date, l_DateDo, protokolToGen, (string)spisPl, (string)spisZnak);
+        l_ItemToDo = new GPpoItem(l_Date, l_DateDo, protokolToGen, spisPl, spisZnak);
 
         bool l_Any;
 
@@ -319,10 +319,10 @@ namespace Telvovio.Ppo.Server
       {
         try
         {
-          Telvovio.Ssl.Server.GDetSslspid ssl = new Telvovio.Ssl.Server.GDetSslspid();
+          GDetSslspid ssl = new GDetSslspid();
 
           if (l_ItemToDo.PodanoDoSSL)
-            ssl.StornovaniDokumentu(l_ItemToDo.Ixp, (GString)GResources.GetResourceText(GResources.Error29350002), new GDateTime(DateTime.Now));
+            ssl.StornovaniDokumentu(l_ItemToDo.Ixp, GResources.GetResourceText(GResources.Error29350002), new GDateTime(DateTime.Now));
         }
         catch
         {
@@ -374,7 +374,7 @@ namespace Telvovio.Ppo.Server
           for (int i = 1; i <= 24; i++)
           {
             l_DateDoDT = l_DateDoDT.AddHours(1);
-            if (((int)this.m_Tppo.PocetDokumentyZmenene2(odDate, l_DateDoDT, false)) > maxRecords || odDate.Day != l_DateDoDT.Day)
+            if (this.m_Tppo.PocetDokumentyZmenene2(odDate, l_DateDoDT, false) > maxRecords || odDate.Day != l_DateDoDT.Day)
               break;
           }
 
@@ -394,7 +394,7 @@ namespace Telvovio.Ppo.Server
             }
           }
 
-          l_ItemToDo = new GPpoItem(l_Date, l_DateDo, protokolToGen, (string)spisPl, (string)spisZnak)
+          l_ItemToDo = new GPpoItem(l_Date, l_DateDo, protokolToGen, spisPl, spisZnak)
           {
             DateOdDt = l_DateOdDT,
             DateDoDt = l_DateDoDT
@@ -529,7 +529,7 @@ namespace Telvovio.Ppo.Server
           GDetSslspid ssl = new GDetSslspid();
 
           if (l_ItemToDo.PodanoDoSSL)
-            ssl.StornovaniDokumentu(l_ItemToDo.Ixp, (GString)GResources.GetResourceText(GResources.Error29350002), new GDateTime(DateTime.Now));
+            ssl.StornovaniDokumentu(l_ItemToDo.Ixp, GResources.GetResourceText(GResources.Error29350002), new GDateTime(DateTime.Now));
         }
         catch
         {
